@@ -1,0 +1,184 @@
+// Stand-in for a real SOAP web service, for ClassMain's runs and tests: a small calculator that
+// publishes Calculator.wsdl and computes every answer from the request.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Security;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Xml;
+
+namespace CalculatorService
+{
+    public static class Program
+    {
+        private const string Tns = "http://tempuri.org/";
+
+        public static void Main(string[] args)
+        {
+            string prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:8731/";
+            Start(prefix, args.Length > 1 ? args[1] : null);
+            Console.WriteLine("Listening on " + prefix);
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        // Listens on prefix; credentials "user:password" makes every request need them as Basic.
+        public static HttpListener Start(string prefix, string credentials)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            var thread = new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try
+                    {
+                        context = listener.GetContext();
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                    Handle(context, prefix, credentials);
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return listener;
+        }
+
+        private static void Handle(HttpListenerContext context, string prefix, string credentials)
+        {
+            HttpListenerRequest request = context.Request;
+            string action = request.Headers["SOAPAction"] ?? "";
+            Console.WriteLine("{0} {1} {2}", request.HttpMethod, request.Url.AbsolutePath, action);
+            if (credentials != null && request.Headers["Authorization"] != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)))
+            {
+                context.Response.StatusCode = 401;
+                context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"Calculator\"");
+                context.Response.Close();
+                return;
+            }
+            if (request.HttpMethod == "GET")
+            {
+                using (var reader = new StreamReader(typeof(Program).Assembly.GetManifestResourceStream("Calculator.wsdl")))
+                {
+                    Send(context, 200, "text/xml; charset=utf-8", reader.ReadToEnd().Replace("http://127.0.0.1:8731/", prefix));
+                }
+                return;
+            }
+
+            string body;
+            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+            {
+                body = reader.ReadToEnd();
+            }
+            string contentType = request.ContentType ?? "";
+            bool mtom = contentType.StartsWith("multipart/related", StringComparison.OrdinalIgnoreCase);
+            if (mtom)
+            {
+                // The root part is the first one; its content follows the first blank line.
+                string boundary = Regex.Match(contentType, "boundary=\"?([^\";]+)").Groups[1].Value;
+                string part = body.Split(new string[] { "--" + boundary }, StringSplitOptions.None)[1];
+                Match blank = Regex.Match(part, "\r?\n\r?\n");
+                body = part.Substring(blank.Index + blank.Length);
+            }
+
+            int status = 200;
+            string reply;
+            string operation = action.Trim('"');
+            operation = operation.Substring(operation.LastIndexOf('/') + 1);
+            try
+            {
+                var doc = new XmlDocument();
+                doc.LoadXml(body.Trim());
+                XmlElement soapBody = Child(doc.DocumentElement, "Body", doc.DocumentElement.NamespaceURI);
+                string result;
+                switch (operation)
+                {
+                    case "Add":
+                        XmlElement add = Child(soapBody, "Add", Tns);
+                        result = (Operand(add, "a") + Operand(add, "b")).ToString(CultureInfo.InvariantCulture);
+                        break;
+                    case "Divide":
+                        XmlElement divide = Child(soapBody, "Divide", Tns);
+                        int divisor = Operand(divide, "b");
+                        result = divisor == 0 ? "Error. Division by zero." : ((double)Operand(divide, "a") / divisor).ToString(CultureInfo.InvariantCulture);
+                        break;
+                    case "Multiply":
+                        result = (Operand(soapBody, "x") * Operand(soapBody, "y")).ToString(CultureInfo.InvariantCulture);
+                        break;
+                    case "Subtract":
+                        XmlElement subtract = Child(soapBody, "Subtract", Tns + "rpc");
+                        result = (Operand(subtract, "a") - Operand(subtract, "b")).ToString(CultureInfo.InvariantCulture);
+                        break;
+                    default:
+                        throw new InvalidOperationException("Unknown operation: " + operation);
+                }
+                if (operation == "Multiply")
+                {
+                    reply = "<Product xmlns=\"" + Tns + "\">" + result + "</Product>";
+                }
+                else
+                {
+                    string ns = operation == "Subtract" ? Tns + "rpc" : Tns;
+                    reply = "<" + operation + "Response xmlns=\"" + ns + "\"><" + operation + "Result>" + result + "</" + operation + "Result></" + operation + "Response>";
+                }
+            }
+            catch (Exception ex)
+            {
+                status = 500;
+                reply = "<s:Fault><faultcode>s:Client</faultcode><faultstring>" + SecurityElement.Escape(ex.Message) + "</faultstring></s:Fault>";
+            }
+            string envelope = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>" + reply + "</s:Body></s:Envelope>";
+            if (!mtom)
+            {
+                Send(context, status, "text/xml; charset=utf-8", envelope);
+                return;
+            }
+            string replyBoundary = "uuid:" + Guid.NewGuid() + "+id=1";
+            Send(context, status,
+                "multipart/related; type=\"application/xop+xml\"; start=\"<http://tempuri.org/0>\"; boundary=\"" + replyBoundary + "\"; start-info=\"text/xml\"",
+                "--" + replyBoundary + "\r\nContent-ID: <http://tempuri.org/0>\r\nContent-Transfer-Encoding: 8bit\r\n"
+                + "Content-Type: application/xop+xml;charset=utf-8;type=\"text/xml\"\r\n\r\n" + envelope + "\r\n--" + replyBoundary + "--\r\n");
+        }
+
+        private static XmlElement Child(XmlElement parent, string localName, string ns)
+        {
+            foreach (XmlNode node in parent.ChildNodes)
+            {
+                if (node.LocalName == localName && node.NamespaceURI == ns)
+                {
+                    return (XmlElement)node;
+                }
+            }
+            throw new ArgumentException("Missing element " + localName + " of " + ns);
+        }
+
+        private static int Operand(XmlElement parent, string localName)
+        {
+            foreach (XmlNode node in parent.ChildNodes)
+            {
+                if (node.LocalName == localName)
+                {
+                    return int.Parse(node.InnerText, CultureInfo.InvariantCulture);
+                }
+            }
+            throw new ArgumentException("Missing operand " + localName);
+        }
+
+        private static void Send(HttpListenerContext context, int status, string contentType, string text)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+    }
+}
