@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
-using SoapHelpers;
 using Xunit;
 
 namespace SoapHelpers.Tests
