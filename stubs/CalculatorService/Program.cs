@@ -30,6 +30,11 @@ namespace CalculatorService
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
+            string wsdl;
+            using (var reader = new StreamReader(typeof(Program).Assembly.GetManifestResourceStream("Calculator.wsdl")))
+            {
+                wsdl = reader.ReadToEnd().Replace("http://127.0.0.1:8731/", prefix);
+            }
             var thread = new Thread(() =>
             {
                 while (listener.IsListening)
@@ -43,7 +48,7 @@ namespace CalculatorService
                     {
                         return;
                     }
-                    Handle(context, prefix, credentials);
+                    Handle(context, wsdl, credentials);
                 }
             });
             thread.IsBackground = true;
@@ -51,7 +56,7 @@ namespace CalculatorService
             return listener;
         }
 
-        private static void Handle(HttpListenerContext context, string prefix, string credentials)
+        private static void Handle(HttpListenerContext context, string wsdl, string credentials)
         {
             HttpListenerRequest request = context.Request;
             string action = request.Headers["SOAPAction"] ?? "";
@@ -65,10 +70,7 @@ namespace CalculatorService
             }
             if (request.HttpMethod == "GET")
             {
-                using (var reader = new StreamReader(typeof(Program).Assembly.GetManifestResourceStream("Calculator.wsdl")))
-                {
-                    Send(context, 200, "text/xml; charset=utf-8", reader.ReadToEnd().Replace("http://127.0.0.1:8731/", prefix));
-                }
+                Send(context, 200, "text/xml; charset=utf-8", wsdl);
                 return;
             }
 
@@ -92,6 +94,7 @@ namespace CalculatorService
             string reply;
             string operation = action.Trim('"');
             operation = operation.Substring(operation.LastIndexOf('/') + 1);
+            string ns = operation == "Subtract" ? Tns + "rpc" : Tns;
             try
             {
                 var doc = new XmlDocument();
@@ -113,7 +116,7 @@ namespace CalculatorService
                         result = (Operand(soapBody, "x") * Operand(soapBody, "y")).ToString(CultureInfo.InvariantCulture);
                         break;
                     case "Subtract":
-                        XmlElement subtract = Child(soapBody, "Subtract", Tns + "rpc");
+                        XmlElement subtract = Child(soapBody, "Subtract", ns);
                         result = (Operand(subtract, "a") - Operand(subtract, "b")).ToString(CultureInfo.InvariantCulture);
                         break;
                     default:
@@ -125,7 +128,6 @@ namespace CalculatorService
                 }
                 else
                 {
-                    string ns = operation == "Subtract" ? Tns + "rpc" : Tns;
                     reply = "<" + operation + "Response xmlns=\"" + ns + "\"><" + operation + "Result>" + result + "</" + operation + "Result></" + operation + "Response>";
                 }
             }
