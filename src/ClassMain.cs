@@ -198,7 +198,7 @@ namespace SoapHelpers
 --uuid:" + guid + @"+id=1
 Content-ID: <http://tempuri.org/0>
 Content-Transfer-Encoding: 8bit
-Content-Type: application/xop+xml;charset=utf-8;type=""text/xml""
+Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "application/soap+xml" : "text/xml") + @"""
 
 " + envelope + @"
 --uuid:" + guid + @"+id=1--";
@@ -370,17 +370,18 @@ Content-Type: application/xop+xml;charset=utf-8;type=""text/xml""
         {
             OperationInfo info = this.GetOperationInfo(methodName);
             string nodes = this.CreateParameters(methodName, parameters);
+            string soapNs = this.UseSoap12 ? "http://www.w3.org/2003/05/soap-envelope" : "http://schemas.xmlsoap.org/soap/envelope/";
             if (info != null && info.IsBare)
             {
                 // document/literal bare: параметры идут без обёртки <Op>, каждый со своим namespace
-                return "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
+                return "<soap:Envelope xmlns:soap=\"" + soapNs + "\"><soap:Body>"
                      + nodes + "</soap:Body></soap:Envelope>";
             }
             // The namespace from soap:body or the first bare element wins. Otherwise the WSDL
             // target namespace is used.
             string bodyNs = info != null && !string.IsNullOrEmpty(info.BodyNamespace) ? info.BodyNamespace : this.TargetNamespace;
             string xmlns = this.UseMethodXmlns ? " xmlns=\"" + bodyNs + "\"" : "";
-            return "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><" + methodName + xmlns + ">"
+            return "<soap:Envelope xmlns:soap=\"" + soapNs + "\"><soap:Body><" + methodName + xmlns + ">"
                  + nodes + "</" + methodName + "></soap:Body></soap:Envelope>";
         }
 
@@ -483,13 +484,14 @@ Content-Type: application/xop+xml;charset=utf-8;type=""text/xml""
             {
                 // The boundary, the start Content-ID and the type here must match the literal MIME
                 // part built in InvokeService. Otherwise the server cannot locate the root part.
-                webRequest.ContentType = "multipart/related; type=\"application/xop+xml\";start=\"<http://tempuri.org/0>\";boundary=\"uuid:" + guid + "+id=1\";start-info=\"text/xml\"";
+                webRequest.ContentType = "multipart/related; type=\"application/xop+xml\";start=\"<http://tempuri.org/0>\";boundary=\"uuid:" + guid + "+id=1\";start-info=\"" + (this.UseSoap12 ? "application/soap+xml\";action=\"" + action : "text/xml") + "\"";
                 webRequest.Headers.Add("Accept-Encoding", "gzip, deflate");
+                webRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 webRequest.Headers.Add("MIME-Version", "1.0");
             }
             else
             {
-                webRequest.ContentType = "text/xml;charset=\"utf-8\"";
+                webRequest.ContentType = this.UseSoap12 ? "application/soap+xml;charset=\"utf-8\";action=\"" + action + "\"" : "text/xml;charset=\"utf-8\"";
                 webRequest.Accept = "text/xml";
             }
 
@@ -526,10 +528,12 @@ Content-Type: application/xop+xml;charset=utf-8;type=""text/xml""
                 if (this.Timeout <= 0) this.Timeout = 10;
                 request.Timeout = this.Timeout * 1000;
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream stream = response.GetResponseStream();
-
-                ServiceDescription sd = ServiceDescription.Read(stream);
+                ServiceDescription sd;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (Stream stream = response.GetResponseStream())
+                {
+                    sd = ServiceDescription.Read(stream);
+                }
                 string bindingAll = "";
                 Binding binding = null;
                 foreach (Binding _Binding in sd.Bindings)

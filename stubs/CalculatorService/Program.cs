@@ -3,6 +3,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Security;
 using System.Text;
@@ -90,6 +91,16 @@ namespace CalculatorService
                 body = part.Substring(blank.Index + blank.Length);
             }
 
+            // The port at .../ws is SOAP 1.2 only: it takes the 1.2 envelope and content type alone.
+            bool soap12 = request.Url.AbsolutePath.EndsWith("/ws");
+            string soapType = soap12 ? "application/soap+xml" : "text/xml";
+            string soapNs = soap12 ? "http://www.w3.org/2003/05/soap-envelope" : "http://schemas.xmlsoap.org/soap/envelope/";
+            if (!(mtom ? contentType.Contains("start-info=\"" + soapType + "\"") : contentType.StartsWith(soapType)))
+            {
+                Send(context, 415, "text/plain", "Expected " + soapType);
+                return;
+            }
+
             int status = 200;
             string reply;
             string operation = action.Trim('"');
@@ -99,7 +110,11 @@ namespace CalculatorService
             {
                 var doc = new XmlDocument();
                 doc.LoadXml(body.Trim());
-                XmlElement soapBody = Child(doc.DocumentElement, "Body", doc.DocumentElement.NamespaceURI);
+                if (doc.DocumentElement.NamespaceURI != soapNs)
+                {
+                    throw new InvalidOperationException("VersionMismatch: expected an envelope of " + soapNs);
+                }
+                XmlElement soapBody = Child(doc.DocumentElement, "Body", soapNs);
                 string result;
                 switch (operation)
                 {
@@ -136,17 +151,17 @@ namespace CalculatorService
                 status = 500;
                 reply = "<s:Fault><faultcode>s:Client</faultcode><faultstring>" + SecurityElement.Escape(ex.Message) + "</faultstring></s:Fault>";
             }
-            string envelope = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>" + reply + "</s:Body></s:Envelope>";
+            string envelope = "<s:Envelope xmlns:s=\"" + soapNs + "\"><s:Body>" + reply + "</s:Body></s:Envelope>";
             if (!mtom)
             {
-                Send(context, status, "text/xml; charset=utf-8", envelope);
+                Send(context, status, soapType + "; charset=utf-8", envelope);
                 return;
             }
             string replyBoundary = "uuid:" + Guid.NewGuid() + "+id=1";
             Send(context, status,
-                "multipart/related; type=\"application/xop+xml\"; start=\"<http://tempuri.org/0>\"; boundary=\"" + replyBoundary + "\"; start-info=\"text/xml\"",
+                "multipart/related; type=\"application/xop+xml\"; start=\"<http://tempuri.org/0>\"; boundary=\"" + replyBoundary + "\"; start-info=\"" + soapType + "\"",
                 "--" + replyBoundary + "\r\nContent-ID: <http://tempuri.org/0>\r\nContent-Transfer-Encoding: 8bit\r\n"
-                + "Content-Type: application/xop+xml;charset=utf-8;type=\"text/xml\"\r\n\r\n" + envelope + "\r\n--" + replyBoundary + "--\r\n");
+                + "Content-Type: application/xop+xml;charset=utf-8;type=\"" + soapType + "\"\r\n\r\n" + envelope + "\r\n--" + replyBoundary + "--\r\n");
         }
 
         private static XmlElement Child(XmlElement parent, string localName, string ns)
@@ -173,9 +188,22 @@ namespace CalculatorService
             throw new ArgumentException("Missing operand " + localName);
         }
 
+        // Replies are gzip-compressed when the request accepts gzip.
         private static void Send(HttpListenerContext context, int status, string contentType, string text)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
+            if ((context.Request.Headers["Accept-Encoding"] ?? "").Contains("gzip"))
+            {
+                using (var compressed = new MemoryStream())
+                {
+                    using (var gzip = new GZipStream(compressed, CompressionMode.Compress))
+                    {
+                        gzip.Write(bytes, 0, bytes.Length);
+                    }
+                    bytes = compressed.ToArray();
+                }
+                context.Response.AddHeader("Content-Encoding", "gzip");
+            }
             context.Response.StatusCode = status;
             context.Response.ContentType = contentType;
             context.Response.ContentLength64 = bytes.Length;

@@ -177,6 +177,8 @@ namespace SoapHelpers.Tests
             client = this.Client();
             client.UseSoap12 = true;
             Assert.Equal(this.service.Base + "Calculator.svc/ws", AddAndReadEndPoint(client));
+            client.UseMtom = false;
+            Assert.Equal(this.service.Base + "Calculator.svc/ws", AddAndReadEndPoint(client));
         }
     }
 }
