@@ -480,18 +480,21 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
             if (this.Timeout <= 0) this.Timeout = 10;
             webRequest.Timeout = this.Timeout * 1000;
 
+            // SOAP 1.2 has its own content type and carries the action as its parameter.
+            string soapType = this.UseSoap12 ? "application/soap+xml" : "text/xml";
+            string actionParam = this.UseSoap12 ? ";action=\"" + action + "\"" : "";
             if (this.UseMtom)
             {
                 // The boundary, the start Content-ID and the type here must match the literal MIME
                 // part built in InvokeService. Otherwise the server cannot locate the root part.
-                webRequest.ContentType = "multipart/related; type=\"application/xop+xml\";start=\"<http://tempuri.org/0>\";boundary=\"uuid:" + guid + "+id=1\";start-info=\"" + (this.UseSoap12 ? "application/soap+xml\";action=\"" + action : "text/xml") + "\"";
+                webRequest.ContentType = "multipart/related; type=\"application/xop+xml\";start=\"<http://tempuri.org/0>\";boundary=\"uuid:" + guid + "+id=1\";start-info=\"" + soapType + "\"" + actionParam;
                 webRequest.Headers.Add("Accept-Encoding", "gzip, deflate");
                 webRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 webRequest.Headers.Add("MIME-Version", "1.0");
             }
             else
             {
-                webRequest.ContentType = this.UseSoap12 ? "application/soap+xml;charset=\"utf-8\";action=\"" + action + "\"" : "text/xml;charset=\"utf-8\"";
+                webRequest.ContentType = soapType + ";charset=\"utf-8\"" + actionParam;
                 webRequest.Accept = "text/xml";
             }
 
