@@ -250,21 +250,21 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
                 // The reply is cut from the start of the first ":Envelope" tag to the end of the
                 // second, so MTOM multipart boundaries and headers around the XML are dropped
                 // before parsing. If either tag is missing, the raw text is returned as is.
-                int dk1 = xmltext.IndexOf(":Envelope");
-                if (dk1 == -1) return xmltext;
-                int dk2 = xmltext.IndexOf(":Envelope", dk1 + ":Envelope".Length);
-                if (dk2 == -1) return xmltext;
+                int envelopeStart = xmltext.IndexOf(":Envelope");
+                if (envelopeStart == -1) return xmltext;
+                int envelopeEnd = xmltext.IndexOf(":Envelope", envelopeStart + ":Envelope".Length);
+                if (envelopeEnd == -1) return xmltext;
                 // Walk back to the '<' that opens the prefixed tag, so "<s:Envelope" is kept
                 // whole. Example: in "--uuid...<s:Envelope", the index of ":Envelope" points at
                 // ':' and the loop moves it one place left to '<'.
-                for (int dk3 = dk1; !(dk3 < 0); dk3--)
-                    if (xmltext[dk3] == '<') { dk1 = dk3; break; }
+                for (int i = envelopeStart; i >= 0; i--)
+                    if (xmltext[i] == '<') { envelopeStart = i; break; }
                 // Walk forward to the '>' of the closing tag and step one past it, so Substring
                 // includes the whole "</s:Envelope>".
-                for (int dk4 = dk2; dk4 < xmltext.Length; dk4++)
-                    if (xmltext[dk4] == '>') { dk2 = dk4 + 1; break; }
+                for (int i = envelopeEnd; i < xmltext.Length; i++)
+                    if (xmltext[i] == '>') { envelopeEnd = i + 1; break; }
 
-                xmltext = xmltext.Substring(dk1, dk2 - dk1);
+                xmltext = xmltext.Substring(envelopeStart, envelopeEnd - envelopeStart);
                 XmlDocument xdoc = new XmlDocument();
                 // No external entities or DTDs are resolved while parsing the reply.
                 xdoc.XmlResolver = null;
