@@ -172,14 +172,14 @@ namespace SoapHelpers
         // Основной метод для вызова
         public void InvokeService(string methodName, object parameters)
         {
-            string _EndPoint = "";
+            string wsdlError = "";
             try
             {
                 this.IsError = false;
                 this.CreateInstance();
                 // A failed WSDL load does not stop the call. Its message is kept and attached only
                 // if the request itself fails, and the request then goes to EndPoint.
-                if (this.IsError) _EndPoint = this.ErrorMessage;
+                if (this.IsError) wsdlError = this.ErrorMessage;
                 this.IsError = false;
 
                 this.ReturnValueXml = "";
@@ -237,7 +237,7 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
             catch (Exception ex)
             {
                 this.ErrorMessage = this.GetMessage(ex);
-                if (_EndPoint.Length > 0) this.ErrorMessage += " ||| WSDL: " + _EndPoint;
+                if (wsdlError.Length > 0) this.ErrorMessage += " ||| WSDL: " + wsdlError;
                 this.IsError = true;
             }
         }
