@@ -60,8 +60,8 @@ namespace SoapHelpers
                 CreateInstance();
                 if (IsError) return;
 
-                var temp = new List<string>(this.ListMethods);
-                this.ReturnValue = Binary.Serialize(temp);
+                var methodNames = new List<string>(this.ListMethods);
+                this.ReturnValue = Binary.Serialize(methodNames);
             }
             catch (Exception ex)
             {
@@ -78,7 +78,7 @@ namespace SoapHelpers
                 CreateInstance();
                 if (IsError) return;
 
-                var temp = new Dictionary<string, string>();
+                var paramTypes = new Dictionary<string, string>();
                 Type type = this.ThisInstance.GetType();
                 ParameterInfo[] paramInfos = null;
 
@@ -111,11 +111,11 @@ namespace SoapHelpers
                                     continue;
                                 }
                             }
-                            temp.Add(param.Name, param.ParameterType.Name);
+                            paramTypes.Add(param.Name, param.ParameterType.Name);
                         }
                     }
                 }
-                this.ReturnValue = Binary.Serialize(temp);
+                this.ReturnValue = Binary.Serialize(paramTypes);
             }
             catch (Exception ex)
             {
@@ -392,7 +392,7 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
             // Parameters are enumerated dynamically as key/value pairs, so any dictionary-like
             // object with Key and Value works. Other types fail at run time and land in
             // InvokeService's catch.
-            dynamic temp = parameters;
+            dynamic pairs = parameters;
             string[] _ListParams = this.GetListParams(methodName);
             // If reflection on the proxy gives nothing, for example because CreateInstance failed,
             // the parameter order read from the WSDL is used instead.
@@ -405,7 +405,7 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
             // with no filtering.
             if (_ListParams.Length == 0)
             {
-                foreach (var key in temp)
+                foreach (var key in pairs)
                 {
                     string _Key = string.Format("{0}", key.Key);
                     string _Value = string.Format("{0}", key.Value);
@@ -429,7 +429,7 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
                     // Output follows the service's parameter order. Keys are matched
                     // case-insensitively, and supplied keys that are not parameters are silently
                     // dropped. The element name keeps the caller's spelling of the key.
-                    foreach (var key in temp)
+                    foreach (var key in pairs)
                     {
                         string _Key = string.Format("{0}", key.Key);
                         if ((_Param.ToLower()) == _Key.ToLower())
@@ -688,20 +688,20 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
                 SoapBodyBinding soapBody = ob.Input == null ? null : FindExtension<SoapBodyBinding>(ob.Input.Extensions);
                 if (soapBody != null && !string.IsNullOrEmpty(soapBody.Namespace)) info.BodyNamespace = soapBody.Namespace;
 
-                Operation pob = null;
+                Operation portOperation = null;
                 if (portType != null)
                 {
                     foreach (Operation op in portType.Operations)
                     {
                         if (op.Name == ob.Name)
                         {
-                            pob = op;
+                            portOperation = op;
                             break;
                         }
                     }
                 }
 
-                Message inputMessage = (pob == null || pob.Messages.Input == null) ? null : FindMessage(desc, pob.Messages.Input.Message);
+                Message inputMessage = (portOperation == null || portOperation.Messages.Input == null) ? null : FindMessage(desc, portOperation.Messages.Input.Message);
                 if (inputMessage != null)
                 {
                     // Header parts are excluded, so only parts that go in the SOAP body become
@@ -740,7 +740,7 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
                     }
                 }
 
-                Message outputMessage = (pob == null || pob.Messages.Output == null) ? null : FindMessage(desc, pob.Messages.Output.Message);
+                Message outputMessage = (portOperation == null || portOperation.Messages.Output == null) ? null : FindMessage(desc, portOperation.Messages.Output.Message);
                 if (outputMessage != null && outputMessage.Parts.Count > 0)
                 {
                     MessagePart outPart = outputMessage.Parts[0];
