@@ -558,8 +558,7 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
                     return;
                 }
 
-                OperationBindingCollection operations = binding.Operations;
-                foreach (OperationBinding operation in operations)
+                foreach (OperationBinding operation in binding.Operations)
                 {
                     this.ListMethods.Add(operation.Name);
                 }
@@ -596,7 +595,7 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
                     }
                 }
 
-                ServiceDescriptionImportWarnings importWarnings = sdl.Import(codeNameSpace, codeUnit);
+                sdl.Import(codeNameSpace, codeUnit);
 
                 StringWriter stringWriter = new StringWriter();
                 try
@@ -606,11 +605,11 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
                     string source = stringWriter.ToString();
                     // The generated proxy is compiled in memory against only these framework
                     // assemblies.
-                    string[] assemblyReferences = new string[4] { "System.dll", "System.Data.dll", "System.Web.Services.dll", "System.Xml.dll" };
+                    string[] assemblyReferences = new string[] { "System.dll", "System.Data.dll", "System.Web.Services.dll", "System.Xml.dll" };
                     CompilerParameters parameters = new CompilerParameters(assemblyReferences);
                     parameters.GenerateInMemory = true;
                     parameters.TreatWarningsAsErrors = false;
-                    CompilerResults results = provider.CompileAssemblyFromSource(parameters, new string[1] { source });
+                    CompilerResults results = provider.CompileAssemblyFromSource(parameters, new string[] { source });
                     if (results.Errors.Count > 0)
                     {
                         // Only the first compiler error is reported.
@@ -644,7 +643,7 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
                 }
                 finally
                 {
-                    if (stringWriter != null) stringWriter.Dispose();
+                    stringWriter.Dispose();
                 }
             }
             catch (Exception ex)
