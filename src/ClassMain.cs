@@ -49,6 +49,11 @@ namespace SoapHelpers
         private string TargetNamespace = "http://tempuri.org/";
         private Assembly ThisAssembly = null;
         private SoapHttpClientProtocol ThisInstance = null;
+        // The SOAP content type, shared by the MIME part in InvokeService and the request headers.
+        private string SoapContentType
+        {
+            get { return this.UseSoap12 ? "application/soap+xml" : "text/xml"; }
+        }
 
         public void Dispose() { }
 
@@ -198,7 +203,7 @@ namespace SoapHelpers
 --uuid:" + guid + @"+id=1
 Content-ID: <http://tempuri.org/0>
 Content-Transfer-Encoding: 8bit
-Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "application/soap+xml" : "text/xml") + @"""
+Content-Type: application/xop+xml;charset=utf-8;type=""" + this.SoapContentType + @"""
 
 " + envelope + @"
 --uuid:" + guid + @"+id=1--";
@@ -480,21 +485,20 @@ Content-Type: application/xop+xml;charset=utf-8;type=""" + (this.UseSoap12 ? "ap
             if (this.Timeout <= 0) this.Timeout = 10;
             webRequest.Timeout = this.Timeout * 1000;
 
-            // SOAP 1.2 has its own content type and carries the action as its parameter.
-            string soapType = this.UseSoap12 ? "application/soap+xml" : "text/xml";
+            // SOAP 1.2 carries the action as a parameter of its content type.
             string actionParam = this.UseSoap12 ? ";action=\"" + action + "\"" : "";
             if (this.UseMtom)
             {
                 // The boundary, the start Content-ID and the type here must match the literal MIME
                 // part built in InvokeService. Otherwise the server cannot locate the root part.
-                webRequest.ContentType = "multipart/related; type=\"application/xop+xml\";start=\"<http://tempuri.org/0>\";boundary=\"uuid:" + guid + "+id=1\";start-info=\"" + soapType + "\"" + actionParam;
+                webRequest.ContentType = "multipart/related; type=\"application/xop+xml\";start=\"<http://tempuri.org/0>\";boundary=\"uuid:" + guid + "+id=1\";start-info=\"" + this.SoapContentType + "\"" + actionParam;
                 webRequest.Headers.Add("Accept-Encoding", "gzip, deflate");
                 webRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 webRequest.Headers.Add("MIME-Version", "1.0");
             }
             else
             {
-                webRequest.ContentType = soapType + ";charset=\"utf-8\"" + actionParam;
+                webRequest.ContentType = this.SoapContentType + ";charset=\"utf-8\"" + actionParam;
                 webRequest.Accept = "text/xml";
             }
 
